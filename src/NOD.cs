@@ -1,7 +1,5 @@
 using System;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using System.Runtime.InteropServices;
 using SOLVEREN;
 

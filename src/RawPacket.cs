@@ -63,6 +63,16 @@ namespace SOLVEREN
         private List<Attribute> attributes = new List<Attribute>();
 
         /// <summary>
+        /// The level of a record in STRUCTURE_DATA, in tree order.
+        /// </summary>
+        internal enum PacketStructureLevel
+        {
+            WEB_APP,
+            SITECOLLECT,
+            WEBSITE
+        }
+
+        /// <summary>
         /// Parsing throws InvalidDataException on a malformed or truncated buffer.
         /// </summary>
         public RawPacket(byte[] inputBuffer)
