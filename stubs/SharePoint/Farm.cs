@@ -57,24 +57,21 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>
-        /// Moves a file or folder into .recycle, under its path relative to the farm.
+        /// Moves a file or folder into .recycle, under its path relative to the farm; a name
+        /// recycled before gets a numbered suffix.
         /// </summary>
         public static void Recycle(string path)
         {
             string root = RequireRoot();
             string target = Path.Combine(root, ".recycle", path.Substring(root.Length).TrimStart('/'));
             Directory.CreateDirectory(Path.GetDirectoryName(target));
+            string free = target;
+            for (int n = 1; File.Exists(free) || Directory.Exists(free); n++)
+                free = target + "." + n;
             if (Directory.Exists(path))
-            {
-                if (Directory.Exists(target))
-                    Directory.Delete(target, true);
-                Directory.Move(path, target);
-            }
+                Directory.Move(path, free);
             else
-            {
-                File.Delete(target);
-                File.Move(path, target);
-            }
+                File.Move(path, free);
         }
     }
 
