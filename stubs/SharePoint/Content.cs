@@ -35,6 +35,7 @@ namespace Microsoft.SharePoint
     public class SPSite : IDisposable
     {
         private readonly string dir;
+        private readonly string requested;
 
         internal SPSite(string dir, string url)
         {
@@ -69,8 +70,6 @@ namespace Microsoft.SharePoint
             }
             throw new FileNotFoundException("The site " + requestUrl + " could not be found.");
         }
-
-        private readonly string requested;
 
         public string Url { get; private set; }
 

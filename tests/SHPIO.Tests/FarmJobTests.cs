@@ -118,6 +118,13 @@ namespace SOLVEREN.Tests
             sb.Put("../registry/" + Sandbox.ProfileKey + "/values.xml", "<values>" + values + "</values>");
         }
 
+        private static void AssertAntivirus(Sandbox sb, params string[] lines)
+        {
+            string av = sb.Get(".antivirus");
+            foreach (string line in lines)
+                Assert.Contains(line + "\n", av);
+        }
+
         [Fact]
         public void ApplyCopiesRegistryValues()
         {
@@ -131,10 +138,8 @@ namespace SOLVEREN.Tests
                     "<value name=\"SHP_AVUploadScanEnabled\" type=\"int\">0</value>" +
                     "<value name=\"SHP_AVSearchCrawlScanEnabled\" type=\"int\">1</value>");
                 Assert.Equal(0, sb.Run("applyavsettings"));
-                string av = sb.Get(".antivirus");
-                foreach (string line in new[] { "AllowDownload=True", "CleaningEnabled=False", "DownloadScanEnabled=False",
-                    "NumberOfThreads=9", "Timeout=120", "UploadScanEnabled=False", "SkipSearchCrawl=False" })
-                    Assert.Contains(line + "\n", av);
+                AssertAntivirus(sb, "AllowDownload=True", "CleaningEnabled=False", "DownloadScanEnabled=False",
+                    "NumberOfThreads=9", "Timeout=120", "UploadScanEnabled=False", "SkipSearchCrawl=False");
             }
         }
 
@@ -149,10 +154,8 @@ namespace SOLVEREN.Tests
                 SetProfile(sb, "<value name=\"SHP_AVNumberOfThreads\" type=\"string\">many</value>" +
                     "<value name=\"SHP_AVAllowDownload\" type=\"string\">maybe</value>");
                 Assert.Equal(0, sb.Run("applyavsettings"));
-                string av = sb.Get(".antivirus");
-                foreach (string line in new[] { "AllowDownload=False", "CleaningEnabled=True", "DownloadScanEnabled=True",
-                    "NumberOfThreads=5", "Timeout=300", "UploadScanEnabled=True", "SkipSearchCrawl=True" })
-                    Assert.Contains(line + "\n", av);
+                AssertAntivirus(sb, "AllowDownload=False", "CleaningEnabled=True", "DownloadScanEnabled=True",
+                    "NumberOfThreads=5", "Timeout=300", "UploadScanEnabled=True", "SkipSearchCrawl=True");
             }
         }
 

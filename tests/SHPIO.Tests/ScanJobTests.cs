@@ -150,16 +150,38 @@ namespace SOLVEREN.Tests
         {
             using (Sandbox sb = TwoSites())
             {
-                sb.Put(Docs + "virus.txt", Sandbox.Eicar);
-                sb.Put(Docs + ".versions/virus.txt/1.0", "older");
-                sb.Put(Docs + ".versions/virus.txt/1.1", "newest clean");
-                sb.Put(Docs + ".versions/virus.txt/2.0", Sandbox.Eicar);
+                PutVirusWithVersions(sb);
                 Assert.Equal(0, sb.Run("scan", "/replaceondelete", "http://app/one"));
                 Assert.Equal(new[] { "clean.txt", "virus.txt", "virus.txt 2.0", "virus.txt 1.1" }, Scanned(sb));
                 Assert.Equal("newest clean", sb.Get(Docs + "virus.txt"));
                 Assert.Contains("CheckIn http://app/one/docs/virus.txt 3.0: Older version (1.1) restored by SOLVEREN Security. Original version (3.0) removed", sb.Changes);
                 Assert.Equal(Sandbox.Eicar, sb.Get(".recycle/" + Docs + ".versions/virus.txt/3.0"));
                 Assert.Equal(Sandbox.Eicar, sb.Get(Docs + ".versions/virus.txt/2.0"));
+            }
+        }
+
+        /// <summary>
+        /// A document that is only the EICAR string, with clean old versions 1.0 and 1.1 and an
+        /// infected 2.0.
+        /// </summary>
+        private static void PutVirusWithVersions(Sandbox sb)
+        {
+                sb.Put(Docs + "virus.txt", Sandbox.Eicar);
+                sb.Put(Docs + ".versions/virus.txt/1.0", "older");
+                sb.Put(Docs + ".versions/virus.txt/1.1", "newest clean");
+                sb.Put(Docs + ".versions/virus.txt/2.0", Sandbox.Eicar);
+        }
+
+        [Fact]
+        public void VersionsPassChoosesTheVersionToRestore()
+        {
+            using (Sandbox sb = TwoSites())
+            {
+                PutVirusWithVersions(sb);
+                Assert.Equal(0, sb.Run("scan", "/versions", "/replaceondelete", "http://app/one"));
+                Assert.Equal(new[] { "clean.txt", "virus.txt 1.0", "virus.txt 1.1", "virus.txt 2.0", "virus.txt" }, Scanned(sb));
+                Assert.Equal("newest clean", sb.Get(Docs + "virus.txt"));
+                Assert.Contains("Older version (1.1) restored", sb.Changes);
             }
         }
 
