@@ -475,6 +475,7 @@ namespace SOLVEREN
                             if (version != null)
                             {
                                 ResultAction action = ScanFileVersion(file, web, version, latestCleanVersion);
+                                ProccessedVersionCount++;
 
                                 if (ResultAction.NONE == action)
                                     latestCleanVersion = version.ID;

@@ -138,6 +138,7 @@ namespace SOLVEREN.Tests
                 sb.Put(Docs + ".versions/clean.txt/9.0", "fine");
                 Assert.Equal(0, sb.Run("scan", "/versions", "http://app/one|http://app/two"));
                 Assert.Equal(new[] { "clean.txt 9.0", "clean.txt 9.1", "clean.txt 10.0", "clean.txt", "x.txt" }, Scanned(sb));
+                Assert.Contains("Total: files 2, old versions: 3, file size: 13", sb.Output);
                 Assert.Equal(new[] { "9.0" }, Directory.GetFiles(Path.Combine(sb.Farm, Docs + ".versions/clean.txt")).Select(Path.GetFileName));
                 Assert.Equal("x" + Sandbox.Eicar, sb.Get(".recycle/" + Docs + ".versions/clean.txt/9.1"));
                 Assert.Equal(Sandbox.Eicar, sb.Get(".recycle/" + Docs + ".versions/clean.txt/10.0"));
