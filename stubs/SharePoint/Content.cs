@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint
 {
@@ -50,23 +51,15 @@ namespace Microsoft.SharePoint
         public SPSite(string requestUrl)
         {
             new Uri(requestUrl);
-            string root = Farm.Root;
-            if (root != null)
+            SPWebService service = SPWebService.ContentService;
+            SPSite site = service == null ? null : service.WebApplications.SelectMany(app => app.Sites)
+                .FirstOrDefault(s => requestUrl == s.Url || requestUrl.StartsWith(s.Url + "/"));
+            if (site != null)
             {
-                foreach (string app in Farm.Content(Directory.GetDirectories(root)))
-                {
-                    foreach (string site in Farm.Content(Directory.GetDirectories(app)))
-                    {
-                        string url = "http://" + Path.GetFileName(app) + "/" + Path.GetFileName(site);
-                        if (requestUrl == url || requestUrl.StartsWith(url + "/"))
-                        {
-                            dir = site;
-                            Url = url;
-                            requested = requestUrl;
-                            return;
-                        }
-                    }
-                }
+                dir = site.dir;
+                Url = site.Url;
+                requested = requestUrl;
+                return;
             }
             throw new FileNotFoundException("The site " + requestUrl + " could not be found.");
         }
