@@ -226,19 +226,22 @@ namespace Microsoft.SharePoint
             get
             {
                 IEnumerable<SPFileVersion> versions = Directory.Exists(VersionDir)
-                    ? Directory.GetFiles(VersionDir).Select(f => SPFileVersion.FromPath(f, FullUrl)).Where(v => v != null)
+                    ? Directory.GetFiles(VersionDir).Select(f => SPFileVersion.FromPath(f, this)).Where(v => v != null)
                     : Enumerable.Empty<SPFileVersion>();
                 return new SPFileVersionCollection(this, versions.OrderBy(v => v.ID));
             }
         }
 
         /// <summary>
-        /// One major above the highest old version; 1.0 where there is none.
+        /// Where an old version was recycled, the label kept in .versions/(file name)/current;
+        /// else one major above the highest old version, and 1.0 where there is none.
         /// </summary>
         private int CurrentId
         {
             get
             {
+                if (File.Exists(Path.Combine(VersionDir, "current")))
+                    return SPFileVersion.FromPath(File.ReadAllText(Path.Combine(VersionDir, "current")), this).ID;
                 SPFileVersionCollection versions = Versions;
                 return (versions.Count == 0 ? 1 : versions[versions.Count - 1].ID / 512 + 1) * 512;
             }
@@ -282,6 +285,7 @@ namespace Microsoft.SharePoint
             File.Copy(path, Path.Combine(VersionDir, label));
             File.Copy(Draft, path, true);
             File.Delete(Draft);
+            File.Delete(Path.Combine(VersionDir, "current"));
             Farm.LogChange("CheckIn " + FullUrl + " " + label + ": " + comment);
         }
 
@@ -341,22 +345,22 @@ namespace Microsoft.SharePoint
     public class SPFileVersion
     {
         internal readonly string Path;
-        private readonly string fileUrl;
+        private readonly SPFile file;
 
-        private SPFileVersion(string path, string fileUrl, int id)
+        private SPFileVersion(string path, SPFile file, int id)
         {
             Path = path;
-            this.fileUrl = fileUrl;
+            this.file = file;
             ID = id;
         }
 
-        internal static SPFileVersion FromPath(string path, string fileUrl)
+        internal static SPFileVersion FromPath(string path, SPFile file)
         {
             string[] parts = System.IO.Path.GetFileName(path).Split('.');
             int major, minor;
             if (parts.Length != 2 || !int.TryParse(parts[0], out major) || !int.TryParse(parts[1], out minor))
                 return null;
-            return new SPFileVersion(path, fileUrl, major * 512 + minor);
+            return new SPFileVersion(path, file, major * 512 + minor);
         }
 
         public int ID { get; private set; }
@@ -370,10 +374,16 @@ namespace Microsoft.SharePoint
             return File.ReadAllBytes(Path);
         }
 
+        /// <summary>
+        /// The document's current label is kept first, as recycling this version must not lower it.
+        /// </summary>
         public void Recycle()
         {
+            string current = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Path), "current");
+            if (!File.Exists(current))
+                File.WriteAllText(current, file.MajorVersion + "." + file.MinorVersion);
             Farm.Recycle(Path);
-            Farm.LogChange("Recycle " + fileUrl + " version " + VersionLabel);
+            Farm.LogChange("Recycle " + file.FullUrl + " version " + VersionLabel);
         }
     }
 

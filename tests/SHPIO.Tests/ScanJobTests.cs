@@ -139,7 +139,7 @@ namespace SOLVEREN.Tests
                 Assert.Equal(0, sb.Run("scan", "/versions", "http://app/one|http://app/two"));
                 Assert.Equal(new[] { "clean.txt 9.0", "clean.txt 9.1", "clean.txt 10.0", "clean.txt", "x.txt" }, Scanned(sb));
                 Assert.Contains("Total: files 2, old versions: 3, file size: 13", sb.Output);
-                Assert.Equal(new[] { "9.0" }, Directory.GetFiles(Path.Combine(sb.Farm, Docs + ".versions/clean.txt")).Select(Path.GetFileName));
+                Assert.Equal("fine", sb.Get(Docs + ".versions/clean.txt/9.0"));
                 Assert.Equal("x" + Sandbox.Eicar, sb.Get(".recycle/" + Docs + ".versions/clean.txt/9.1"));
                 Assert.Equal(Sandbox.Eicar, sb.Get(".recycle/" + Docs + ".versions/clean.txt/10.0"));
                 Assert.Equal("nothing here", sb.Get(Docs + "clean.txt"));
@@ -182,7 +182,7 @@ namespace SOLVEREN.Tests
                 Assert.Equal(0, sb.Run("scan", "/versions", "/replaceondelete", "http://app/one"));
                 Assert.Equal(new[] { "clean.txt", "virus.txt 1.0", "virus.txt 1.1", "virus.txt 2.0", "virus.txt" }, Scanned(sb));
                 Assert.Equal("newest clean", sb.Get(Docs + "virus.txt"));
-                Assert.Contains("Older version (1.1) restored", sb.Changes);
+                Assert.Contains("Older version (1.1) restored by SOLVEREN Security. Original version (3.0) removed", sb.Changes);
             }
         }
 
