@@ -219,6 +219,8 @@ namespace Microsoft.SharePoint
 
         internal string Draft { get { return Path.Combine(VersionDir, "checkout"); } }
 
+        internal string CurrentLabelFile { get { return Path.Combine(VersionDir, "current"); } }
+
         internal string FullUrl { get { return web.Url + "/" + Url; } }
 
         public SPFileVersionCollection Versions
@@ -240,8 +242,8 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                if (File.Exists(Path.Combine(VersionDir, "current")))
-                    return SPFileVersion.FromPath(File.ReadAllText(Path.Combine(VersionDir, "current")), this).ID;
+                if (File.Exists(CurrentLabelFile))
+                    return SPFileVersion.FromPath(File.ReadAllText(CurrentLabelFile), this).ID;
                 SPFileVersionCollection versions = Versions;
                 return (versions.Count == 0 ? 1 : versions[versions.Count - 1].ID / 512 + 1) * 512;
             }
@@ -285,7 +287,7 @@ namespace Microsoft.SharePoint
             File.Copy(path, Path.Combine(VersionDir, label));
             File.Copy(Draft, path, true);
             File.Delete(Draft);
-            File.Delete(Path.Combine(VersionDir, "current"));
+            File.Delete(CurrentLabelFile);
             Farm.LogChange("CheckIn " + FullUrl + " " + label + ": " + comment);
         }
 
@@ -379,9 +381,8 @@ namespace Microsoft.SharePoint
         /// </summary>
         public void Recycle()
         {
-            string current = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Path), "current");
-            if (!File.Exists(current))
-                File.WriteAllText(current, file.MajorVersion + "." + file.MinorVersion);
+            if (!File.Exists(file.CurrentLabelFile))
+                File.WriteAllText(file.CurrentLabelFile, file.MajorVersion + "." + file.MinorVersion);
             Farm.Recycle(Path);
             Farm.LogChange("Recycle " + file.FullUrl + " version " + VersionLabel);
         }
