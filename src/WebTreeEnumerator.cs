@@ -35,20 +35,26 @@ namespace SOLVEREN
             targetWebURL = targetURL;
         }
 
+        /// <summary>
+        /// Disposing a site closes the webs opened from it, so it stays open until Dispose.
+        /// </summary>
+        private SPSite site = null;
+
         private SPWeb GetWeb(string targetURL)
         {
-            using (SPSite site = new SPSite(targetURL))
+            if (site == null)
+                site = new SPSite(targetURL);
+
+            // Opens the web at the given URL. If that is not exactly the requested URL, the
+            // web and the site are disposed and the constructor throws.
+            SPWeb web = site.OpenWeb();
+            if (web.Url != targetURL)
             {
-                // Opens the web at the given URL. If that is not exactly the requested URL, the
-                // web is disposed and the constructor throws.
-                SPWeb web = site.OpenWeb();
-                if (web.Url != targetURL)
-                {
-                    web.Dispose();
-                    throw new Exception("Failed to open desired target web: " + targetURL);
-                }
-                return web;
+                web.Dispose();
+                site.Dispose();
+                throw new Exception("Failed to open desired target web: " + targetURL);
             }
+            return web;
         }
         #endregion
 
@@ -59,12 +65,13 @@ namespace SOLVEREN
             if (rootWeb == null)
                 rootWeb = GetWeb(targetWebURL);
 
-            webStack.Clear();
+            Stack<WebInfo> webStack = new Stack<WebInfo>();
             webStack.Push(new WebInfo(rootWeb.Webs));
 
-            yield return rootWeb;
-            // After the yield the consumer owns the root web, and it is no longer disposed here.
+            // From the yield on the consumer owns the root web, and it is no longer disposed here.
+            SPWeb root = rootWeb;
             rootWeb = null;
+            yield return root;
 
             while (webStack.Count > 0)
             {
@@ -103,12 +110,13 @@ namespace SOLVEREN
         }
 
         private string targetWebURL;
-        private Stack<WebInfo> webStack = new Stack<WebInfo>();
 
         public void Dispose()
         {
             if (rootWeb != null)
                 rootWeb.Dispose();
+            if (site != null)
+                site.Dispose();
         }
     } // class WebTreeEnumerator
 } // namespace SOLVEREN

@@ -1,5 +1,8 @@
+using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using Microsoft.SharePoint;
 using Xunit;
 
 namespace SOLVEREN.Tests
@@ -187,6 +190,20 @@ namespace SOLVEREN.Tests
             {
                 Assert.Equal(0, sb.Run("iter", "http://app/site"));
                 Assert.Equal("http://app/site - files: 1\ndocs/a.txt - size: 4\nhttp://app/site/sub - files: 1\nb.txt - size: 2\n", sb.Output);
+            }
+        }
+
+        [Fact]
+        public void WebTreeOpensANewRootAfterAConsumerLeftWithTheFirst()
+        {
+            using (Sandbox sb = FarmWithSubweb())
+            {
+                Environment.SetEnvironmentVariable("SHAREPOINT_FARM", sb.Farm);
+                using (WebTreeEnumerator webs = new WebTreeEnumerator("http://app/site"))
+                {
+                    SPWeb root = webs.First();
+                    Assert.NotSame(root, webs.First());
+                }
             }
         }
 
