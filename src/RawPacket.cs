@@ -281,8 +281,10 @@ namespace SOLVEREN
                             case SBT.BINARY:
                                 {
                                     // ReadBytes returns fewer bytes at the end of the stream
-                                    // instead of throwing, so a short binary value is accepted.
+                                    // instead of throwing, so a short binary value is checked here.
                                     byte[] data = rdr.ReadBytes((int)dataSize);
+                                    if (data.Length != dataSize)
+                                        throw new InvalidDataException("Buffer is truncated.");
                                     AddAttributeBinary(id, data);
                                     break;
                                 }

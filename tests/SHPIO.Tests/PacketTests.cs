@@ -55,16 +55,16 @@ namespace SOLVEREN.Tests
             Assert.Throws<InvalidDataException>(() => new RawPacket(Record(0x05000001, 0)));
             InvalidDataException truncated = Assert.Throws<InvalidDataException>(() => new RawPacket(Record(SBC.RESULT_ACTION, 4, 1, 0)));
             Assert.Equal("Buffer is truncated.", truncated.Message);
+            Assert.Throws<InvalidDataException>(() => new RawPacket(Record(SBC.STRUCTURE_DATA, 3, 7)));
         }
 
         [Fact]
-        public void ParseReadsStringsWithTheirZeroAndShortBinaries()
+        public void ParseReadsStringsWithTheirZero()
         {
             byte[] buffer = Record(SBC.FILE_NAME, 6, (byte)'a', 0, (byte)'b', 0, 0, 0);
             RawPacket packet = new RawPacket(buffer, 0, buffer.Length);
             Assert.Equal("ab", packet.GetAttributeWideString(SBC.FILE_NAME));
             Assert.Equal(buffer, packet.Serialize());
-            Assert.Equal(new byte[] { 7 }, new RawPacket(Record(SBC.STRUCTURE_DATA, 3, 7)).GetAttributeBinary(SBC.STRUCTURE_DATA));
         }
 
         [Fact]
