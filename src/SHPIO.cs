@@ -188,6 +188,11 @@ namespace SOLVEREN
 										}
 										procWebsNum++;
 									}
+									catch (UnauthorizedAccessException)
+									{
+										Console.Out.WriteLine("    UNAUTHORIZED");
+										accsWebsNum++;
+									}
 									finally
 									{
 										if (web != null)
@@ -324,22 +329,23 @@ namespace SOLVEREN
 
 			ExecuteMethodWithConcurencyCheck("SetVendorId", delegate
 			{
-				SPGlobalAdmin globAdmin = new SPGlobalAdmin();
-
-				if (globAdmin == null)
+				using (SPGlobalAdmin globAdmin = new SPGlobalAdmin())
 				{
-					throw new Exception("SPGlobalAdmin object is null");
+					if (globAdmin == null)
+					{
+						throw new Exception("SPGlobalAdmin object is null");
+					}
+
+					SPPropertyBag props = globAdmin.Config.Properties;
+
+					if (props == null)
+					{
+						throw new Exception("SPPropertyBag object is null");
+					}
+
+					props[PARAMETER_NAME_AV_VENDOR_ID] = id.ToString();
+					props.Update();
 				}
-
-				SPPropertyBag props = globAdmin.Config.Properties;
-
-				if (props == null)
-				{
-					throw new Exception("SPPropertyBag object is null");
-				}
-
-				props[PARAMETER_NAME_AV_VENDOR_ID] = id.ToString();
-				props.Update();
 			});
 		}
 
@@ -349,28 +355,29 @@ namespace SOLVEREN
 
 			ExecuteMethodWithConcurencyCheck("IncrementVendorId", delegate
 			{
-				SPGlobalAdmin globAdmin = new SPGlobalAdmin();
-
-				if (globAdmin == null)
+				using (SPGlobalAdmin globAdmin = new SPGlobalAdmin())
 				{
-					throw new Exception("SPGlobalAdmin object is null");
+					if (globAdmin == null)
+					{
+						throw new Exception("SPGlobalAdmin object is null");
+					}
+
+					SPPropertyBag props = globAdmin.Config.Properties;
+
+					if (props == null)
+					{
+						throw new Exception("SPPropertyBag object is null");
+					}
+
+					// The stored value must already exist and parse as an int. Otherwise int.Parse
+					// throws, and that exception is not retried.
+					int id = int.Parse(props[PARAMETER_NAME_AV_VENDOR_ID]);
+
+					id++;
+
+					props[PARAMETER_NAME_AV_VENDOR_ID] = id.ToString();
+					props.Update();
 				}
-
-				SPPropertyBag props = globAdmin.Config.Properties;
-
-				if (props == null)
-				{
-					throw new Exception("SPPropertyBag object is null");
-				}
-
-				// The stored value must already exist and parse as an int. Otherwise int.Parse
-				// throws, and that exception is not retried.
-				int id = int.Parse(props[PARAMETER_NAME_AV_VENDOR_ID]);
-
-				id++;
-
-				props[PARAMETER_NAME_AV_VENDOR_ID] = id.ToString();
-				props.Update();
 			});
 		}
 
@@ -543,7 +550,7 @@ namespace SOLVEREN
 			for (int i = 0; i < rv.Length; i++)
 			{
 				string target = rv[i];
-				if ('~' == target[0])
+				if (0 < target.Length && '~' == target[0])
 				{
 					// The prefix is worked out once per run of compressed targets and reused until
 					// the next uncompressed target resets it. So "x/y|~1|~2" gives "x1" and "x2",
@@ -754,6 +761,11 @@ Commands:
 						break;
 					}
 					case "iter":
+						if (2 > args.Length)
+						{
+							Logger.LogInternalError("Command missing URL specification.");
+							return EXIT_CODE.INVALID_PARAM_SPEC;
+						}
 						using (WebTreeEnumerator wte = new WebTreeEnumerator(args[1]))
 						{
 							foreach (SPWeb web in wte)

@@ -154,9 +154,11 @@ namespace Microsoft.SharePoint.Administration
         }
     }
 
-    public class SPGlobalAdmin
+    public class SPGlobalAdmin : IDisposable
     {
         public SPGlobalConfig Config { get { return new SPGlobalConfig(); } }
+
+        public void Dispose() { }
     }
 
     public class SPGlobalConfig
