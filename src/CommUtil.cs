@@ -35,7 +35,7 @@ namespace SOLVEREN
                 // scan.
                 Interop.Request(
                     0x01004000u,
-                    0x00030007u,
+                    CCI.SHAREPOINT_ONDEMAND_REPORT,
                     new IntPtr(pdata),
                     (uint)request.Length,
                     IntPtr.Zero, 0,
@@ -76,7 +76,7 @@ namespace SOLVEREN
             {
                 commStatus = Interop.Request(
                     0x01004000u,
-                    0x00030007u,
+                    CCI.SHAREPOINT_ONDEMAND_REPORT,
                     new IntPtr(pdata),
                     (uint)request.Length,
                     IntPtr.Zero,
@@ -107,7 +107,7 @@ namespace SOLVEREN
             {
                 commStatus = Interop.Request(
                     0x01004000u,
-                    0x00030007u,
+                    CCI.SHAREPOINT_ONDEMAND_REPORT,
                     new IntPtr(pdata),
                     (uint)request.Length,
                     new IntPtr(presponse),

@@ -235,7 +235,7 @@ namespace SOLVEREN
 					// response buffer is passed.
 					fixed (byte* pData = &requestData[0])
 					{
-						result = Interop.ShpSvcRequest(2u, new IntPtr(pData), (uint)requestData.Length,
+						result = Interop.ShpSvcRequest((uint)SHPSVC.REPORT_STRUCTURE, new IntPtr(pData), (uint)requestData.Length,
 														IntPtr.Zero, 0, out response_length);
 					}
 
@@ -417,7 +417,7 @@ namespace SOLVEREN
 			uint returned = 0;
 
 			uint result = 1;
-			result = Interop.Request(0x01004200u, 0x30005u, new IntPtr(&avConfig), (uint)sizeof(SHAREPOINT_AVE_CONFIG), IntPtr.Zero, 0, out returned);
+			result = Interop.Request(PLUGIN_ID.ESHAREPOINT, CCI.SHAREPOINT_AVE_SETTINGS_CALLBACK, new IntPtr(&avConfig), (uint)sizeof(SHAREPOINT_AVE_CONFIG), IntPtr.Zero, 0, out returned);
 			CommUtil.HandleNODPROTResult(result);
 		}
 
@@ -440,7 +440,7 @@ namespace SOLVEREN
 				throw new SHPAdminObjectsInaccessibleException("AntivirusSettings object is null");
 			}
 
-			using (RegistryKey serverProfSubKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\SOLVEREN\\SOLVEREN Security\\CurrentVersion\\Plugins\\01004200\\Profiles\\@My profile"))
+			using (RegistryKey serverProfSubKey = Registry.LocalMachine.OpenSubKey(SHP.PLUGIN_ESHAREPOINT_REG_KEY))
 			{
 				if (serverProfSubKey == null)
 				{

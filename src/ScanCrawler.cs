@@ -106,9 +106,9 @@ namespace SOLVEREN
         static ScanCrawler()
         {
             commentOnReplaceTemplate = Resources.
-                GetResourceString(2100, commentOnReplaceTemplate);
+                GetResourceString(Resources.IDS_SHPIO_ON_REPLACE_TEMPLATE, commentOnReplaceTemplate);
             commentOnCleanTemplate = Resources.
-                GetResourceString(2101, commentOnCleanTemplate);
+                GetResourceString(Resources.IDS_SHPIO_ON_CLEAN_TEMPLATE, commentOnCleanTemplate);
         }
 
         /// <summary>
@@ -891,7 +891,7 @@ namespace SOLVEREN
                 // label sent differs to match.
                 if (version != null)
                 {
-                    inRawPacket.AddAttributeDword(SBC.FILE_FLAGS, 1);
+                    inRawPacket.AddAttributeDword(SBC.FILE_FLAGS, (uint)FILE_FLAG.OLDVERSION);
                     inRawPacket.AddAttributeWideString(SBC.FILE_VERSION, version.VersionLabel);
                 }
 
