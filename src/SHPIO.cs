@@ -416,8 +416,7 @@ namespace SOLVEREN
 
 			uint returned = 0;
 
-			uint result = 1;
-			result = Interop.Request(PLUGIN_ID.ESHAREPOINT, CCI.SHAREPOINT_AVE_SETTINGS_CALLBACK, new IntPtr(&avConfig), (uint)sizeof(SHAREPOINT_AVE_CONFIG), IntPtr.Zero, 0, out returned);
+			uint result = Interop.Request(PLUGIN_ID.ESHAREPOINT, CCI.SHAREPOINT_AVE_SETTINGS_CALLBACK, new IntPtr(&avConfig), (uint)sizeof(SHAREPOINT_AVE_CONFIG), IntPtr.Zero, 0, out returned);
 			CommUtil.HandleNODPROTResult(result);
 		}
 

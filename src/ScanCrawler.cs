@@ -289,7 +289,7 @@ namespace SOLVEREN
                                             else
                                             {
                                                 Logger.LogError(fex.ReportErrorCode,
-                                                fex.FileName, (Exception) fex);
+                                                fex.FileName, fex);
                                             }
 
                                         }
@@ -488,7 +488,7 @@ namespace SOLVEREN
                             // other FileScanException abandons the rest of this file.
                             if (REPORT_ERROR_CODE.EXPORT_TO_TEMP_FAILED == fex.ReportErrorCode)
                             {
-                                Logger.LogError(fex.ReportErrorCode, fex.FileName, (Exception) fex);
+                                Logger.LogError(fex.ReportErrorCode, fex.FileName, fex);
                             }
                             else
                                 throw fex;
@@ -512,7 +512,7 @@ namespace SOLVEREN
                 throw new FileScanException(
                     REPORT_ERROR_CODE.OBJECT_SCAN_FAILED, 
                     GetCompleteFileName(web, file, null), 
-                    (Exception) cex
+                    cex
                     );
             }
         }
