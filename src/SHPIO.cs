@@ -121,8 +121,8 @@ namespace SOLVEREN
 		{
 			using (MemoryStream ms = new MemoryStream(4096))
 			{
-				uint accsSitesNum = 0;
-				uint accsWebsNum = 0;
+				uint unauthSitesNum = 0;
+				uint unauthWebsNum = 0;
 				uint procSitesNum = 0;
 				uint procWebsNum = 0;
 				BinaryWriter bw = new BinaryWriter(ms, Encoding.Unicode);
@@ -191,7 +191,7 @@ namespace SOLVEREN
 									catch (UnauthorizedAccessException)
 									{
 										Console.Out.WriteLine("    UNAUTHORIZED");
-										accsWebsNum++;
+										unauthWebsNum++;
 									}
 									finally
 									{
@@ -205,7 +205,7 @@ namespace SOLVEREN
 							catch (UnauthorizedAccessException)
 							{
 								Console.Out.WriteLine("    UNAUTHORIZED");
-								accsSitesNum++;
+								unauthSitesNum++;
 							}
 							finally
 							{
@@ -223,8 +223,8 @@ namespace SOLVEREN
 					RawPacket request = new RawPacket();
 					request.AddAttributeDword(SBC.PROCESSED_SITES, procSitesNum);
 					request.AddAttributeDword(SBC.PROCESSED_WEBS, procWebsNum);
-					request.AddAttributeDword(SBC.UNATHORIZED_SITES, accsSitesNum);
-					request.AddAttributeDword(SBC.UNATHORIZED_WEBS, accsWebsNum);
+					request.AddAttributeDword(SBC.UNATHORIZED_SITES, unauthSitesNum);
+					request.AddAttributeDword(SBC.UNATHORIZED_WEBS, unauthWebsNum);
 					request.AddAttributeBinary(SBC.STRUCTURE_DATA, ms.ToArray());
 
 					byte[] requestData = request.Serialize();
@@ -244,7 +244,7 @@ namespace SOLVEREN
 				else
 				{
 					Console.Out.WriteLine("Processed sites: {0}, webs: {1}", procSitesNum, procWebsNum);
-					Console.Out.WriteLine("Unauthorized sites: {0}, webs: {1}", accsSitesNum, accsWebsNum);
+					Console.Out.WriteLine("Unauthorized sites: {0}, webs: {1}", unauthSitesNum, unauthWebsNum);
 				}
 			}
 		}
