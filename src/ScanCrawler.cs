@@ -243,7 +243,6 @@ namespace SOLVEREN
             filesToScanCount = filesToProcess;
             ReportScanProgress(ESTIMATION_PROGRESS_MAX_PERCENT);
 
-            int processed = 0;
             foreach (var targetWebs in realTargets)
             {
                 try
